@@ -57,8 +57,8 @@ namespace SelteviaEE
 
     public static class Versions
     {
-        public static string MyStringPass = "1,0,0,0";
-        public static string AllowedVerMin = "1.0.0.0";
+        public const string MyStringPass = "1,0,0,0";
+        public const string AllowedVerMin = "1.0.0.0";
     }
 
     public static class Helper

@@ -22,7 +22,7 @@ namespace RedDir.Tests
         public void NotifyCompatibility_TurnsAnInFlightCandidateIntoAnEntry()
         {
             _registry.NotifyWorkerRed(new RedRecord { Name = "localhost", Power = 80 }, 1);
-            Assert.True(Support.WaitUntil(() => _registry.CandidatesList.ContainsKey("LOCALHOST")));
+            Assert.True(SpinWait.SpinUntil(() => _registry.CandidatesList.ContainsKey("LOCALHOST"), 5000));
 
             _registry.NotifyCompatibility("localhost", true, eEvaluationState.Eval);
             _registry.NotifyCompatibility("127.0.0.2", true, eEvaluationState.None);
@@ -70,16 +70,16 @@ namespace RedDir.Tests
         {
             Support.AnnounceAndAnswer(_registry, "localhost", 60, true);
             _registry.NotifyWorkerRed(new RedRecord { Name = "localhost", Power = 75 }, 1);
-            Assert.True(Support.WaitUntil(() => _registry.RedList["LOCALHOST"].Power == 75));
+            Assert.True(SpinWait.SpinUntil(() => _registry.RedList["LOCALHOST"].Power == 75, 5000));
 
             _registry.NotifyWorkerRed(new RedRecord { Name = "localhost", Power = 75 }, 2);
-            Assert.True(Support.WaitUntil(() => _registry.CandidatesList.ContainsKey("LOCALHOST")));
+            Assert.True(SpinWait.SpinUntil(() => _registry.CandidatesList.ContainsKey("LOCALHOST"), 5000));
             Assert.Empty(_registry.RedList);
 
             Support.AnnounceAndAnswer(_registry, "127.0.0.2", 80, true);
             _registry.RedList["127.0.0.2"].LastRefresh = DateTime.UtcNow.AddSeconds(-21);
             _registry.NotifyWorkerRed(new RedRecord { Name = "127.0.0.2", Power = 80 }, 1);
-            Assert.True(Support.WaitUntil(() => _registry.CandidatesList.ContainsKey("127.0.0.2")));
+            Assert.True(SpinWait.SpinUntil(() => _registry.CandidatesList.ContainsKey("127.0.0.2"), 5000));
             Assert.Empty(_registry.RedList);
         }
 

@@ -23,7 +23,7 @@ namespace RedDir.Tests
             aRegistry.NotifyWorkerRed(new RedRecord { Name = "127.0.0.2", Power = 90 }, 1);
             aRegistry.NotifyWorkerRed(new RedRecord { Name = "localhost", Power = 80 }, 1);
             aRegistry.NotifyWorkerRed(new RedRecord { Name = "no-such-red.invalid", Power = 90 }, 1);
-            Assert.True(Support.WaitUntil(() => aRed.Calls.Count == 2 && aLogger.Exceptions.Count == 1));
+            Assert.True(SpinWait.SpinUntil(() => aRed.Calls.Count == 2 && aLogger.Exceptions.Count == 1, 5000));
             Thread.Sleep(300);
 
             var aCalls = aRed.Calls.OrderBy(aCall => aCall.Host).ToList();
@@ -52,11 +52,11 @@ namespace RedDir.Tests
             var aRegistry = Support.NewRegistry(new TestLogger(), aClients);
 
             aRegistry.Init();
-            Assert.True(Support.WaitUntil(() => aClient.Calls.Count == 1));
+            Assert.True(SpinWait.SpinUntil(() => aClient.Calls.Count == 1, 5000));
             Support.AnnounceAndAnswer(aRegistry, "127.0.0.2", 80, false);
-            Assert.True(Support.WaitUntil(() => aClient.Calls.Count == 2));
+            Assert.True(SpinWait.SpinUntil(() => aClient.Calls.Count == 2, 5000));
             Support.AnnounceAndAnswer(aRegistry, "localhost", 80, true, eEvaluationState.Eval);
-            Assert.True(Support.WaitUntil(() => aClient.Calls.Count == 3));
+            Assert.True(SpinWait.SpinUntil(() => aClient.Calls.Count == 3, 5000));
 
             var aExpected = new[] { eMessageIds.NoOnlineRedServices, eMessageIds.HasFarRedServices, eMessageIds.EvalRedInformation };
             Assert.Equal(aExpected.Select(aId => ((int)aId).ToString()), aClient.Calls.Select(aCall => aCall.Arguments["MessageId"]));

@@ -29,18 +29,6 @@ namespace RedDir.Tests
 
     public static class Support
     {
-        public static bool WaitUntil(Func<bool> iCondition, int iMilliseconds = 5000)
-        {
-            var aEnd = DateTime.UtcNow.AddMilliseconds(iMilliseconds);
-            while (!iCondition())
-            {
-                if (DateTime.UtcNow > aEnd)
-                    return false;
-                Thread.Sleep(20);
-            }
-            return true;
-        }
-
         public static RedRegistry NewRegistry(TestLogger iLogger, Dictionary<string, ClientRecord> iClients = null)
         {
             return new RedRegistry
@@ -61,10 +49,10 @@ namespace RedDir.Tests
         {
             var aKey = iName.ToUpper();
             iRegistry.NotifyWorkerRed(new RedRecord { Name = iName, Power = iPower }, 1);
-            Assert.True(WaitUntil(() => iRegistry.CandidatesList.ContainsKey(aKey)));
+            Assert.True(SpinWait.SpinUntil(() => iRegistry.CandidatesList.ContainsKey(aKey), 5000));
             iRegistry.NotifyCompatibility(iName, iUsable, iEval);
             iRegistry.NotifyWorkerRed(new RedRecord { Name = iName, Power = iPower }, 1);
-            Assert.True(WaitUntil(() => iRegistry.RedList[aKey].Power == iPower));
+            Assert.True(SpinWait.SpinUntil(() => iRegistry.RedList[aKey].Power == iPower, 5000));
         }
     }
 }
