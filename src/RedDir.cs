@@ -127,6 +127,16 @@ namespace RedDir
                     }
                     catch (Exception exp2)
                     {
+                        // A failed handshake frees the name, so the next announcement tries again.
+                        _lockThis.AcquireWriterLock(5000);
+                        try
+                        {
+                            CandidatesList.Remove(redName);
+                        }
+                        finally
+                        {
+                            _lockThis.ReleaseWriterLock();
+                        }
                         Logger.LogException(DateTime.Now, LogMsgSource.Server, exp2);
                     }
                 }

@@ -1,21 +1,28 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using RedDir.Stubs;
 using SelteviaEE;
 using Xunit;
 
 namespace RedDir.Tests
 {
-    public class RegistryTests
+    public class RegistryTests : IDisposable
     {
         private readonly TestLogger _logger = new TestLogger();
         private readonly RedRegistry _registry;
+        private readonly SoapStandIn _red = new SoapStandIn("http://+:18743/RedService/");
 
         public RegistryTests()
         {
-            // Nothing listens on port 1: the handshakes fail and are only logged.
-            Helper.Address = ":1";
+            // The handshakes succeed, so each Red stays a candidate until its answer comes.
+            Helper.Address = ":18743";
             _registry = Support.NewRegistry(_logger);
+        }
+
+        public void Dispose()
+        {
+            _red.Dispose();
         }
 
         [Fact]

@@ -24,6 +24,9 @@ namespace RedDir.Tests
             aRegistry.NotifyWorkerRed(new RedRecord { Name = "localhost", Power = 80 }, 1);
             aRegistry.NotifyWorkerRed(new RedRecord { Name = "no-such-red.invalid", Power = 90 }, 1);
             Assert.True(SpinWait.SpinUntil(() => aRed.Calls.Count == 2 && aLogger.Exceptions.Count == 1, 5000));
+            // A failed handshake frees the name, so the next announcement tries again.
+            aRegistry.NotifyWorkerRed(new RedRecord { Name = "no-such-red.invalid", Power = 90 }, 1);
+            Assert.True(SpinWait.SpinUntil(() => aLogger.Exceptions.Count == 2, 5000));
             Thread.Sleep(300);
 
             var aCalls = aRed.Calls.OrderBy(aCall => aCall.Host).ToList();
@@ -36,14 +39,15 @@ namespace RedDir.Tests
                 Assert.Equal("1.0.0.0", aCall.Arguments["Version"]);
                 Assert.Equal(Versions.AllowedVerMin, aCall.Arguments["AllowedVerMin"]);
             }
-            Assert.IsType<SocketException>(Assert.Single(aLogger.Exceptions));
+            Assert.All(aLogger.Exceptions, aExp => Assert.IsType<SocketException>(aExp));
         }
 
         [Fact]
         public void Init_TellsClientsWhenTheRedsChangeAndDropsUnreachableOnes()
         {
             using var aClient = new SoapStandIn("http://+:18742/LormefenBack/");
-            Helper.Address = ":1";
+            using var aRed = new SoapStandIn("http://+:18741/RedService/");
+            Helper.Address = ":18741";
             var aClients = new Dictionary<string, ClientRecord>
             {
                 ["http://localhost:18742/LormefenBack"] = new ClientRecord(),
