@@ -49,9 +49,9 @@ namespace RedDir
         {
             if (string.IsNullOrEmpty(CallBackEndPoint))
                 return;
-            var aThread = new BackgroundWorker();
-            aThread.DoWork += wrk_NotifyWorkerRed;
-            aThread.RunWorkerAsync(new NotifyWorkerRedArgs{Red=iRed,UpdateCounter=iUpdateCounter});
+            var aWorker = new BackgroundWorker();
+            aWorker.DoWork += wrk_NotifyWorkerRed;
+            aWorker.RunWorkerAsync(new NotifyWorkerRedArgs{Red=iRed,UpdateCounter=iUpdateCounter});
         }
 
         void wrk_NotifyWorkerRed(object sender, DoWorkEventArgs e)
@@ -67,7 +67,7 @@ namespace RedDir
                 {
                     redName = aArgs.Red.Name.ToUpper();
                     RedListEntry aEntry;
-                    bool laReset = false;
+                    bool aReset = false;
                     var aEntryFound = RedList.TryGetValue(redName, out aEntry);
                     if (aEntryFound)
                     {
@@ -75,12 +75,12 @@ namespace RedDir
                         // had no announcement yet, so the first announcement after a handshake
                         // updates it instead of discarding it.
                         if (aEntry.Version == -1)
-                            laReset = false;
+                            aReset = false;
                         else
-                            laReset = (aArgs.UpdateCounter != aEntry.Version) ||
+                            aReset = (aArgs.UpdateCounter != aEntry.Version) ||
                                 TimeSpan.Compare(DateTime.UtcNow - aEntry.LastRefresh, TimeSpan.FromSeconds(20)) == 1;
 
-                        if (laReset)
+                        if (aReset)
                         {
                             RedList.Remove(redName);
                         }
@@ -92,7 +92,7 @@ namespace RedDir
                         }
                     }
 
-                    if (!aEntryFound || laReset)
+                    if (!aEntryFound || aReset)
                     {
                         // CandidatesList holds servers with a handshake in flight, so a server
                         // announcing several times before it answers gets only one handshake.
@@ -153,7 +153,7 @@ namespace RedDir
         /// </summary>
         public RedRecord GetWorkerRed(List<string> VisitedReds)
         {
-            var oR = new RedRecord();
+            var oRed = new RedRecord();
             string candidates = "";
             try
             {
@@ -163,7 +163,7 @@ namespace RedDir
                 try
                 {
                     var aNow = DateTime.UtcNow;
-                    oR.Power = 0; 
+                    oRed.Power = 0; 
                     foreach (var aPair in RedList)
                     {
                         if (!aPair.Value.CanBeUsed)
@@ -179,10 +179,10 @@ namespace RedDir
 
                                 // A strict comparison keeps the first server met when powers tie,
                                 // and that depends on dictionary enumeration order.
-                                if (aPair.Value.Power > oR.Power)
+                                if (aPair.Value.Power > oRed.Power)
                                 {
-                                    oR.Power = aPair.Value.Power;
-                                    oR.Name = aPair.Key;
+                                    oRed.Power = aPair.Value.Power;
+                                    oRed.Name = aPair.Key;
                                 }
                                 candidates = candidates + string.Format("S: {0} = {1}; ", aPair.Key, aPair.Value.Power);
                             }
@@ -199,10 +199,10 @@ namespace RedDir
             }
 
             // The candidate list is logged only when a server was actually chosen.
-            if (!string.IsNullOrEmpty(oR.Name))
+            if (!string.IsNullOrEmpty(oRed.Name))
                 Logger.LogMessage(DateTime.Now, LogMsgSource.Server, LogMsgType.Normal, candidates);
             
-            return oR;
+            return oRed;
         }
 
         public void NotifyCompatibility(string iServer, bool iCompatible, eEvaluationState Eval)
