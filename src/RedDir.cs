@@ -141,7 +141,7 @@ namespace RedDir
                     }
                 }
             }
-            catch (Exception exp)
+            catch (Exception)
             {
             }
         }
@@ -194,7 +194,7 @@ namespace RedDir
                     _lockThis.ReleaseReaderLock();
                 }
             }
-            catch (Exception exp)
+            catch (Exception)
             {
             }
 
@@ -255,7 +255,7 @@ namespace RedDir
                     _lockThis.ReleaseWriterLock();
                 }
             }
-            catch (Exception exp)
+            catch (Exception)
             {
             }
         }
@@ -309,7 +309,7 @@ namespace RedDir
                                 aCallBack.NotifyMessage(new SelteviaEE.CallerID(), aEvalRed ? (int)eMessageIds.EvalRedInformation : (int)aState, "FAR RED Availability");
                             }
                         }
-                        catch (Exception exp)
+                        catch (Exception)
                         {
                             // Clients that cannot be reached are collected and removed after the
                             // loop, because the dictionary cannot be changed while it is being
@@ -323,7 +323,7 @@ namespace RedDir
                     }
                 }
             }
-            catch (Exception exp)
+            catch (Exception)
             {
             }
         }
